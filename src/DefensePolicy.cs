@@ -145,3 +145,17 @@ internal static class DefensePolicy
         return true;
     }
 }
+
+internal enum DefenseFamily
+{
+    Unknown,
+    ShortRange,
+    LongRange,
+}
+
+internal enum DefenseMode
+{
+    None,
+    Normal,
+    Charged,
+}

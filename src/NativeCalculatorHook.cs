@@ -121,3 +121,37 @@ internal sealed class NativeCalculatorHook : IDisposable
         callback = null;
     }
 }
+
+/// <summary>
+/// The native calcDamage entry: the eight managed arguments and the MethodInfo pointer.
+/// </summary>
+internal delegate byte NativeDamageCalculator(
+    IntPtr hitInfo,
+    IntPtr hitResultRef,
+    IntPtr damageParam,
+    IntPtr gameStatus,
+    IntPtr nbVecRef,
+    float accuracy,
+    byte isEnemy,
+    byte isGimmick,
+    IntPtr methodInfo);
+
+/// <summary>
+/// One native call's arguments, kept so the original calculator can be called with them.
+/// </summary>
+internal readonly record struct NativeDamageCall(
+    IntPtr HitInfo,
+    IntPtr HitResultRef,
+    IntPtr DamageParam,
+    IntPtr GameStatus,
+    IntPtr NbVecRef,
+    float Accuracy,
+    byte IsEnemy,
+    byte IsGimmick,
+    IntPtr MethodInfo)
+{
+    internal NativeDamageCall WithHitInfo(IntPtr hitInfo) => this with { HitInfo = hitInfo };
+
+    internal byte Invoke(NativeDamageCalculator calculator) => calculator(
+        HitInfo, HitResultRef, DamageParam, GameStatus, NbVecRef, Accuracy, IsEnemy, IsGimmick, MethodInfo);
+}
