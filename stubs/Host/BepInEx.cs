@@ -63,16 +63,17 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>
-    /// A settings file that a user can edit: a bound entry takes the file's value when the file
-    /// holds its key, and every bind writes the file back with all entries bound so far.
+    /// A settings file that a user can edit: a bound entry takes the value that the file held
+    /// when it was opened, if any, and every bind writes the file back with all entries bound.
     /// </summary>
     public sealed class ConfigFile(string path)
     {
+        private readonly Dictionary<(string, string), string> saved = Read(path);
         private readonly List<(string Section, string Key, string Description, object Value)> entries = [];
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            T value = Read().TryGetValue((section, key), out string? text)
+            T value = saved.TryGetValue((section, key), out string? text)
                 ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
                 : defaultValue;
             entries.Add((section, key, description, value!));
@@ -87,7 +88,7 @@ namespace BepInEx.Configuration
             return new ConfigEntry<T>(value);
         }
 
-        private Dictionary<(string, string), string> Read()
+        private static Dictionary<(string, string), string> Read(string path)
         {
             Dictionary<(string, string), string> values = [];
             string section = "";
