@@ -20,11 +20,13 @@ public sealed class Plugin : BasePlugin
         ConfigEntry<int> diagnostics = Config.Bind(
             "Diagnostico", "ImpactosRegistrados", 0, "Impactos registrados por modo de defensa y batalla; 0 no registra ninguno.");
         BossRushDefense.Start(Log, enabled, normal, charged, hatapon, diagnostics);
+        CampaignDefense.Start(Log, enabled, normal, charged, hatapon, diagnostics);
     }
 
     public override bool Unload()
     {
         BossRushDefense.Stop();
+        CampaignDefense.Stop();
         return true;
     }
 }

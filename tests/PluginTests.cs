@@ -65,6 +65,7 @@ public sealed class PluginTests : IDisposable
             Assert.Contains(line, settings);
         }
         Assert.Single(Lines("Soporte P1S conectado"));
+        Assert.Single(Lines("Soporte de campana conectado"));
         plugin!.Unload();
         File.WriteAllText(ConfigPath, settings.Replace("MultiplicadorNormal = 0.5", "MultiplicadorNormal = 0.1"));
         Load();
@@ -89,6 +90,19 @@ public sealed class PluginTests : IDisposable
         Assert.Equal(20, battle.Play(battle.Unit, 0, 40f));
         Assert.Equal(870, battle.Unit.info_!.hitPoint);
         Assert.Empty(Lines("Impacto:"));
+    }
+
+    [Fact]
+    public void Campaign_ScalesAUnitHitByTheModeOfItsCommand()
+    {
+        if (!Load())
+        {
+            return;
+        }
+        var battle = new P1.Game.Battle();
+        Assert.Equal(20, battle.Play(battle.Unit, 9, 40f));
+        Assert.Equal(10, battle.Play(battle.Unit, 19, 40f));
+        Assert.Equal(40, battle.Play(battle.Unit, 1, 40f));
     }
 
     [Theory]
