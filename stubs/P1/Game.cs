@@ -53,8 +53,9 @@ namespace P1
             /// <summary>
             /// The song table holds a march and an attack song, and one defense song row (keys
             /// 4,4,3,1) for each of <paramref name="defenseCommands"/>, by default beat command 2.
+            /// The unit and the Hatapon start with 1000 hit points.
             /// </summary>
-            public Battle(uint[]? defenseCommands = null, int hitPoints = 1000)
+            public Battle(uint[]? defenseCommands = null)
             {
                 Songs.commandParams_ = [Song(0, 0, 1, 1, 1, 3, -1, -1), Song(1, 1, 3, 3, 1, 3, -1, -1)];
                 foreach (uint command in defenseCommands ?? [2])
@@ -74,8 +75,8 @@ namespace P1
                     info_ = new UnitInfo { uniqueId = 1 },
                 };
                 Hatapon.pActorObj_ = new FlagUnit { pUnitTroop_ = troop, pGame_ = Game };
-                Unit.info_ = new StatusInfo { hitPoint = hitPoints };
-                Hatapon.info_ = new StatusInfo { hitPoint = hitPoints };
+                Unit.info_ = new StatusInfo { hitPoint = 1000 };
+                Hatapon.info_ = new StatusInfo { hitPoint = 1000 };
             }
 
             public HitInfo? LastHit { get; private set; }
