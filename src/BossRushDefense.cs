@@ -421,7 +421,7 @@ internal static class BossRushDefense
 
     private static P1S.GameSystem.HitInfo CopyHit(P1S.GameSystem.HitInfo source, float power)
     {
-        P1S.GameSystem.HitInfo copy = new()
+        return new()
         {
             isHit = source.isHit,
             hitType = source.hitType,
@@ -436,7 +436,6 @@ internal static class BossRushDefense
             damageParam = source.damageParam,
             accuracyRatio = source.accuracyRatio,
         };
-        return copy;
     }
 
     private static void AfterDamage(
