@@ -9,8 +9,9 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// The jobs, each through the plug-in's Load and a battle of the game stand-in. The defense
-/// branches keep static state, so these tests stay in one class, which runs them one at a time.
+/// What the plug-in does, each case through its Load and a battle of the game stand-in. The
+/// defense branches keep static state, so these tests stay in one class, which runs them one at
+/// a time.
 /// </summary>
 public sealed class PluginTests : IDisposable
 {
