@@ -286,10 +286,13 @@ internal static class CampaignDefense
         }
         try
         {
-            IntPtr hitResult = hitResultRef == IntPtr.Zero ? IntPtr.Zero : Marshal.ReadIntPtr(hitResultRef);
-            if (status is not null && snapshot is not null && hitResult != IntPtr.Zero)
+            if (status is not null && snapshot is not null)
             {
-                AfterDamage(status, new HitResult(hitResult), result != 0, snapshot);
+                IntPtr hitResult = hitResultRef == IntPtr.Zero ? IntPtr.Zero : Marshal.ReadIntPtr(hitResultRef);
+                if (hitResult != IntPtr.Zero)
+                {
+                    AfterDamage(status, new HitResult(hitResult), result != 0, snapshot);
+                }
             }
         }
         catch (Exception ex)
